@@ -4,6 +4,8 @@ using System.Threading;
 
 namespace DormeTec
 {
+    internal enum LicState { Unknown, Trial, Active, TrialExpired, Blocked, NotActivated, Offline }
+
     // Stan licencji wyliczany lokalnie; jego odczyt nigdy nie laczy sie z serwerem.
     internal class LicStatus
     {

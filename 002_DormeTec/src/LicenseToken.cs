@@ -7,6 +7,8 @@ using Org.BouncyCastle.Crypto.Signers;
 
 namespace DormeTec
 {
+    enum TokenResult { Missing, Malformed, UnknownKey, BadSignature, WrongProduct, WrongFingerprint, Expired, OK }
+
     class TokenData
     {
         public long Iat, Exp;
@@ -49,7 +51,7 @@ namespace DormeTec
                 data = new TokenData { Iat = Json.Long(o, "iat"), Exp = Json.Long(o, "exp"), Seats = Json.Int(o, "seats", 0),
                     Trial = o.ContainsKey("trial") && o["trial"] is bool && (bool)o["trial"] };
                 // Exp equal to now counts as expired; now and exp are Unix seconds.
-                return data.Exp <= now ? TokenResult.Expired : TokenResult.Valid;
+                return data.Exp <= now ? TokenResult.Expired : TokenResult.OK;
             }
             catch (Exception ex)
             {
