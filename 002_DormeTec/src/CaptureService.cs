@@ -33,6 +33,13 @@ namespace DormeTec
             thread.IsBackground = true;
             thread.Start();
             Util.Log(LogFile, "Usluga 20261204-40 uruchomiona, port " + 9177);
+            // Outline fonts and the PostScript defaults for all users, off the service thread too.
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                Paper.OutlineFonts(m => Util.Log(LogFile, m));
+                try { Paper.Apply(0, true); }
+                catch (Exception ex) { Util.Log(LogFile, "Ustawienia drukarki: " + ex.Message); }
+            });
             // The agent starts off the service thread so OnStart returns without waiting for it.
             ThreadPool.QueueUserWorkItem(delegate { Sessions.StartAgent(null, m => Util.Log(LogFile, m)); });
         }
