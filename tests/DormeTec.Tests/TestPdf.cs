@@ -16,7 +16,8 @@ static class TestPdf
         for (int i = 0; i < pages.Length; i++)
         {
             StringBuilder text = new StringBuilder("BT /F1 12 Tf 14 TL 72 760 Td\n");
-            foreach (string line in pages[i]) text.Append("(").Append(line).Append(") Tj T*\n");
+            // A tab in a line moves on to a column further right.
+            foreach (string line in pages[i]) text.Append("(").Append(line.Replace("\t", ") Tj 300 0 Td (")).Append(") Tj ").Append(line.Contains("\t") ? "-300 0 Td " : "").Append("T*\n");
             text.Append("ET\n0 0 1 RG 72 700 m 300 700 l S\n");
             objects.Add("<< /Type /Page /Parent 2 0 R /Resources << /Font << /F1 3 0 R >> >> /Contents " + (5 + 2 * i) + " 0 R >>");
             objects.Add("<< /Length " + text.Length + " >>\nstream\n" + text + "endstream");
