@@ -11,6 +11,7 @@ using Xunit;
 // The tray agent as Program starts it, on a UI thread of its own, with its files in a temp folder.
 public class Agent : IDisposable
 {
+    public readonly string Printer = Spool.Printer();
     public readonly string Home = Path.Combine(Path.GetTempPath(), "dormetec-agent-" + Guid.NewGuid().ToString("N"));
     public readonly string Queue = Path.Combine(Const.QueueDir, Util.SafeName(Environment.UserName, 100).ToLowerInvariant());
     public string Out;
@@ -19,7 +20,6 @@ public class Agent : IDisposable
 
     public Agent()
     {
-        Spool.Printer();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
         Thread ui = new Thread(() => { context = new AgentContext(); Application.Run(context); });
         ui.SetApartmentState(ApartmentState.STA);
@@ -59,7 +59,11 @@ public class Agent : IDisposable
     }
 }
 
-public class AgentTests : IClassFixture<Agent>
+[CollectionDefinition("agent")]
+public class AgentCollection : ICollectionFixture<Agent> { }
+
+[Collection("agent")]
+public class AgentTests
 {
     readonly Agent agent;
     readonly string pdf = TestPdf.Write(Path.GetTempFileName() + ".pdf", 0, new[] { "Invoice no: FV-12", "Total 100" }, new[] { "Two" }, new[] { "Three" });
