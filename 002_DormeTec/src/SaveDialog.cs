@@ -21,15 +21,7 @@ namespace DormeTec
             folder.Text = Names.Folder(pattern, ctx);
             folder.SetBounds(20, 226, 390, 24);
             Controls.Add(folder);
-            Button browse = NewButton(L.T("browse"), 420, 222, 100, false);
-            browse.Click += delegate
-            {
-                using (FolderBrowserDialog pick = new FolderBrowserDialog())
-                {
-                    pick.SelectedPath = Names.ExistingFolder(folder.Text);
-                    if (pick.ShowDialog(this) == DialogResult.OK) folder.Text = pick.SelectedPath;
-                }
-            };
+            NewBrowseButton(folder, 420, 222, 100);
             Button ok = NewButton(L.T("save"), 290, 282, 110, true);
             ok.Click += delegate
             {

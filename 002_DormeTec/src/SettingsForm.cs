@@ -44,15 +44,7 @@ namespace DormeTec
             Row("set_language", language, 280);
             folder.Text = s.Folder;
             Row("set_folder", folder, 280);
-            Button browse = NewButton(L.T("browse"), 520, row - 36, 100, false);
-            browse.Click += delegate
-            {
-                using (FolderBrowserDialog pick = new FolderBrowserDialog())
-                {
-                    pick.SelectedPath = Names.ExistingFolder(folder.Text);
-                    if (pick.ShowDialog(this) == DialogResult.OK) folder.Text = pick.SelectedPath;
-                }
-            };
+            NewBrowseButton(folder, 520, row - 36, 100);
             Check(ask, "set_ask", !s.AutoSave);
             nameSingle.Text = s.NameSingle;
             Row("set_name_single", nameSingle, 390);

@@ -55,6 +55,21 @@ namespace DormeTec
             return b;
         }
 
+        // Przycisk wyboru folderu, ktory wpisuje wybrany folder w pole folder.
+        protected Button NewBrowseButton(TextBox folder, int x, int y, int w)
+        {
+            Button browse = NewButton(L.T("browse"), x, y, w, false);
+            browse.Click += delegate
+            {
+                using (FolderBrowserDialog pick = new FolderBrowserDialog())
+                {
+                    pick.SelectedPath = Names.ExistingFolder(folder.Text);
+                    if (pick.ShowDialog(this) == DialogResult.OK) folder.Text = pick.SelectedPath;
+                }
+            };
+            return browse;
+        }
+
         public static void OpenUrl(string url)
         {
             try { Process.Start(url); }
