@@ -175,18 +175,11 @@ namespace DormeTec
             head.Font = new Font("Segoe UI", 12f, FontStyle.Bold);
             string current = L.T("upd_current", "20261204-40");
             NewLabel(current + "     " + L.T("upd_size", size), 20, 48, 500, 20);
-            TextBox notes = new TextBox();
-            notes.Multiline = true;
-            notes.ReadOnly = true;
-            notes.ScrollBars = ScrollBars.Vertical;
-            notes.BackColor = Color.White;
-            notes.TabStop = false;
+            TextBox notes = NewReadOnlyBox(20, 76, 500, 150);
             // First turns every CRLF into LF, then every LF into CRLF, because a multiline TextBox
             // breaks lines only on CRLF. Doing it in this order keeps existing CRLF from turning
             // into CR CR LF.
             notes.Text = info.Notes.Replace("\r\n", "\n").Replace("\n", "\r\n");
-            notes.SetBounds(20, 76, 500, 150);
-            Controls.Add(notes);
             NewLabel(L.T(info.HasFile ? "upd_uac" : "upd_nofile"), 20, 234, 500, 48);
             Button go = NewButton(L.T("upd_download"), 290, 292, 110, true);
             go.DialogResult = DialogResult.Yes;

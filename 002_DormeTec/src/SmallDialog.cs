@@ -55,6 +55,20 @@ namespace DormeTec
             return b;
         }
 
+        // Pole tylko do odczytu, wielowierszowe, z paskiem przewijania.
+        protected TextBox NewReadOnlyBox(int x, int y, int w, int h)
+        {
+            TextBox box = new TextBox();
+            box.Multiline = true;
+            box.ReadOnly = true;
+            box.ScrollBars = ScrollBars.Vertical;
+            box.BackColor = Color.White;
+            box.TabStop = false;
+            box.SetBounds(x, y, w, h);
+            Controls.Add(box);
+            return box;
+        }
+
         // Przycisk wyboru folderu, ktory wpisuje wybrany folder w pole folder.
         protected Button NewBrowseButton(TextBox folder, int x, int y, int w)
         {

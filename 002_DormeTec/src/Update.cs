@@ -151,18 +151,7 @@ namespace DormeTec
             Label text = NewLabel(message, 20, 22, 420, 48);
             text.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
             text.ForeColor = notice ? SettingsForm.Dark : ok ? Color.FromArgb(16, 124, 16) : Color.Firebrick;
-            if (!string.IsNullOrEmpty(details))
-            {
-                TextBox box = new TextBox();
-                box.Multiline = true;
-                box.ReadOnly = true;
-                box.ScrollBars = ScrollBars.Vertical;
-                box.BackColor = Color.White;
-                box.TabStop = false;
-                box.Text = details;
-                box.SetBounds(20, 76, 420, 110);
-                Controls.Add(box);
-            }
+            if (!string.IsNullOrEmpty(details)) NewReadOnlyBox(20, 76, 420, 110).Text = details;
             Button close = NewButton(L.T("close"), 330, ClientSize.Height - 50, 110, true);
             close.DialogResult = DialogResult.OK;
             AcceptButton = close;
