@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -15,7 +16,7 @@ public class Agent : IDisposable
     public readonly string Home = Path.Combine(Path.GetTempPath(), "dormetec-agent-" + Guid.NewGuid().ToString("N"));
     public readonly string Queue = Path.Combine(Const.QueueDir, Util.SafeName(Environment.UserName, 100).ToLowerInvariant());
     public string Out;
-    AgentContext context;
+    internal AgentContext context;
     int job = 100;
 
     public Agent()
@@ -76,6 +77,7 @@ public class AgentTests
         agent.Settings("<document>", "<document> <number>");
         agent.Queued(pdf, "Invoice 7");
         Assert.Equal(new[] { "Invoice 7.pdf" }, agent.Saved(1));
+        Assert.Equal(new[] { true, true, true }, TestPdf.Watermarked(Path.Combine(agent.Out, "Invoice 7.pdf")));
         agent.Queued(pdf, "Invoice 7");
         Assert.Equal(new[] { "Invoice 7 (2).pdf", "Invoice 7.pdf" }, agent.Saved(2));
     }
@@ -86,6 +88,33 @@ public class AgentTests
         agent.Settings("<document>-<pageno> of <pagecount>", "x");
         agent.Queued(pdf, "Report");
         Assert.Equal(new[] { "Report-1 of 3.pdf", "Report-2 of 3.pdf", "Report-3 of 3.pdf" }, agent.Saved(3));
+    }
+
+    static int Dark(string pdf) { return TestPdf.Render(pdf, 50)[0].Count(b => b < 128); }
+
+    [Fact]
+    public void BoldSettingSavesADarkerPdf()
+    {
+        agent.Settings("<document>", "x");
+        agent.Queued(pdf, "Plain");
+        string plain = Path.Combine(agent.Out, agent.Saved(1)[0]);
+        agent.Settings("<document>", "x", s => s.Bold = 3);
+        agent.Queued(pdf, "Bold");
+        string bold = Path.Combine(agent.Out, agent.Saved(1)[0]);
+        Assert.True(Dark(bold) > Dark(plain) * 1.2, Dark(bold) + " vs " + Dark(plain));
+    }
+
+    [Fact]
+    public void TrayMenuOpensTheFolderAndTheLog()
+    {
+        agent.Settings("<document>", "x", s => s.Folder = agent.Home);
+        Control ui = (Control)typeof(AgentContext).GetField("ui", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(agent.context);
+        NotifyIcon icon = (NotifyIcon)typeof(AgentContext).GetField("icon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(agent.context);
+        string shell = Path.Combine(Path.GetDirectoryName(Spool.Printer()), "shell.log");
+        ui.Invoke((MethodInvoker)delegate { icon.ContextMenuStrip.Items[2].PerformClick(); icon.ContextMenuStrip.Items[3].PerformClick(); });
+        string[] expected = { "explorer.exe " + agent.Home, "notepad.exe " + AgentContext.LogFile.Replace('\\', '/') };
+        Spool.Wait(() => File.Exists(shell) && File.ReadAllLines(shell).Length == 2);
+        Assert.Equal(expected, File.ReadAllLines(shell).OrderBy(line => line));
     }
 
     [Fact]

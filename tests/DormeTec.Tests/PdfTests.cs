@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using DormeTec;
 using Xunit;
 
@@ -30,17 +29,6 @@ public class PdfTests
         GsPdf.Rewrite(packed, rewrite);
         Watermark.Apply(rewrite, stamped);
         Assert.Equal(new[] { true }, TestPdf.Watermarked(stamped));
-    }
-
-    static int Dark(string pdf) { return TestPdf.Render(pdf, 50)[0].Count(b => b < 128); }
-
-    [Fact]
-    public void DarkenDrawsHeavierAndStillOpens()
-    {
-        string pdf = TestPdf.Write(Temp(".pdf"), 0, new[] { "Heavy text", "More text" }, new[] { "Two" }), dark = Temp(".pdf");
-        PdfPage.Darken(pdf, dark, 2);
-        Assert.Equal(2, GsPdf.PageCount(dark));
-        Assert.True(Dark(dark) > Dark(pdf) * 1.2, Dark(dark) + " vs " + Dark(pdf));
     }
 
     [Fact]
