@@ -65,8 +65,9 @@ namespace DormeTec
             using (Process gs = new Process())
             {
                 gs.StartInfo = start;
-                gs.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-                gs.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                DataReceivedEventHandler collect = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                gs.OutputDataReceived += collect;
+                gs.ErrorDataReceived += collect;
                 gs.Start();
                 gs.BeginOutputReadLine();
                 gs.BeginErrorReadLine();
