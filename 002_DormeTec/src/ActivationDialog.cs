@@ -213,7 +213,8 @@ namespace DormeTec
             {
                 // Example: 2621440 of 5242880 bytes gives 50. Repeated values return early, so the
                 // UI thread gets at most about 101 updates, however small the chunks are.
-                int percent = (int)Math.Min(100, done * 100 / info.Size);
+                // A size of 0 (none named) leaves the bar at 0.
+                int percent = info.Size > 0 ? (int)Math.Min(100, done * 100 / info.Size) : 0;
                 if (percent == shown) return;
                 shown = percent;
                 try

@@ -77,10 +77,10 @@ namespace DormeTec
             return false;
         }
 
-        // Plik zgodny z opisem: rozmiar i SHA-256.
+        // Plik zgodny z opisem: rozmiar (gdy podany) i SHA-256.
         public static bool Verify(string path, UpdateInfo info)
         {
-            if (new FileInfo(path).Length != info.Size) return false;
+            if (info.Size > 0 && new FileInfo(path).Length != info.Size) return false;
             using (SHA256 sha = SHA256.Create())
             using (FileStream s = File.OpenRead(path))
                 return string.Equals(BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""), info.Sha256, StringComparison.OrdinalIgnoreCase);
@@ -109,7 +109,7 @@ namespace DormeTec
                 {
                     byte[] buffer = new byte[65536];
                     int read;
-                    while (!cancelled && done <= info.Size && (read = input.Read(buffer, 0, buffer.Length)) > 0)
+                    while (!cancelled && (info.Size <= 0 || done <= info.Size) && (read = input.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         output.Write(buffer, 0, read);
                         done += read;
@@ -117,7 +117,7 @@ namespace DormeTec
                     }
                 }
                 if (cancelled) throw new OperationCanceledException();
-                if (done != info.Size)
+                if (info.Size > 0 && done != info.Size)
                 {
                     Updater.Log("pobrano " + done + " B zamiast " + info.Size + " B");
                     Corrupt = true;

@@ -4,6 +4,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using DormeTec;
 using Microsoft.Win32;
 using Xunit;
@@ -100,5 +101,20 @@ public class UpdateTests : IClassFixture<UpdateServer>
         Assert.Null(bad.Run(info, done => { }));
         Assert.True(bad.Corrupt);
         Assert.False(File.Exists(path) || File.Exists(path + ".part"));
+    }
+
+    [Fact]
+    public void DownloadOfAnUnnamedSizeIsDeliveredAndVerifiedByItsHash()
+    {
+        UpdateInfo info = new UpdateInfo { Url = server.Root + "files/setup.exe", Sha256 = UpdateServer.Hash(UpdateServer.Installer) };
+        DialogResult result = DialogResult.None;
+        string path = null;
+        Thread ui = new Thread(() => { using (DownloadForm form = new DownloadForm(info)) { result = form.ShowDialog(); path = form.FilePath; } });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(30000));
+        Assert.Equal(DialogResult.OK, result);
+        Assert.True(Updater.Verify(path, info));
+        File.Delete(path);
     }
 }
