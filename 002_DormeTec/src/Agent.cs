@@ -115,7 +115,7 @@ namespace DormeTec {
       menu.Items.Add(new ToolStripSeparator());
       ToolStripItem exit = menu.Items.Add("...", null, delegate { icon.Visible = false; ExitThread(); });
       MethodInvoker translate = delegate {
-        version.Text = L.T("version", "20261204-40");
+        version.Text = L.T("version", Ver.Text);
         settings.Text = L.T("settings_menu");
         open.Text = L.T("open_folder");
         log.Text = L.T("open_log_menu");
@@ -130,11 +130,11 @@ namespace DormeTec {
       };
       icon = new NotifyIcon();
       icon.Icon = Branding.AppIcon(SystemInformation.SmallIconSize.Width, SystemInformation.SmallIconSize.Height);
-      icon.Text = "PRINT-PDF-RemoteAdmin.pl 20261204-40";
+      icon.Text = "PRINT-PDF-RemoteAdmin.pl " + Ver.Text;
       icon.ContextMenuStrip = menu;
       icon.DoubleClick += delegate { ShowSettings(); };
       icon.Visible = true;
-      Util.Log(LogFile, "Program 20261204-40 uruchomiony, folder=" + Settings.Load().Folder);
+      Util.Log(LogFile, "Program " + Ver.Text + " uruchomiony, folder=" + Settings.Load().Folder);
       Presets.Create(Settings.Load().Folder, false);
       License.Start();
       Thread worker = new Thread(new ThreadStart(Work)); worker.IsBackground = true; worker.Start();

@@ -32,7 +32,7 @@ namespace DormeTec
             var thread = new Thread(AcceptLoop);
             thread.IsBackground = true;
             thread.Start();
-            Util.Log(LogFile, "Usluga 20261204-40 uruchomiona, port " + 9177);
+            Util.Log(LogFile, "Usluga " + Ver.Text + " uruchomiona, port " + 9177);
             // Outline fonts and the PostScript defaults for all users, off the service thread too.
             ThreadPool.QueueUserWorkItem(delegate
             {
