@@ -362,7 +362,7 @@ namespace DormeTec {
     static int CountPages(string file) {
       try {
         if(Ghostscript.Find() != null) return GsPdf.PageCount(file);
-        string text = System.Text.Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(file));
+        string text = PdfFile.Latin1.GetString(File.ReadAllBytes(file));
         // Without Ghostscript pages are counted as "/Type /Page" objects; the lookahead skips
         // "/Pages", and the result is never below one.
         return Math.Max(1, Regex.Matches(text, @"/Type\s*/Page(?![A-Za-z])").Count);

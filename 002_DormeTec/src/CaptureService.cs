@@ -145,7 +145,7 @@ namespace DormeTec
                 var read = stream.Read(head, 0, head.Length);
                 // Code page 28591 maps each byte to one char, so binary data cannot break the
                 // prefix checks.
-                var text = System.Text.Encoding.GetEncoding(28591).GetString(head, 0, read);
+                var text = PdfFile.Latin1.GetString(head, 0, read);
                 if (text.StartsWith("%PDF")) return ".pdf";
                 // A PostScript marker anywhere in the first 4 KB counts, even after a job header;
                 // anything else is stored as .prn.

@@ -116,7 +116,7 @@ namespace DormeTec
         {
             // Latin-1 (28591) maps each byte to one char, so the text search sees every byte and
             // never fails on invalid sequences.
-            string body = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(pdf));
+            string body = PdfFile.Latin1.GetString(File.ReadAllBytes(pdf));
             return body.Contains("Ghostscript");
         }
 
@@ -157,7 +157,7 @@ namespace DormeTec
         /// </summary>
         static void CleanPostScript(string source, string target)
         {
-            string text = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(source));
+            string text = PdfFile.Latin1.GetString(File.ReadAllBytes(source));
             int start = 0, end = text.Length;
             // A "%!" header is taken as the start only within the first 4096 chars, so a "%!"
             // inside the job body never cuts it.
@@ -168,7 +168,7 @@ namespace DormeTec
             // the start.
             if (eoi > start && text.Length - eoi <= 4096) end = eoi;
             while (end > start && text[end - 1] == '\x04') end--;
-            File.WriteAllBytes(target, Encoding.GetEncoding(28591).GetBytes(text.Substring(start, end - start)));
+            File.WriteAllBytes(target, PdfFile.Latin1.GetBytes(text.Substring(start, end - start)));
         }
 
         /// <summary>
