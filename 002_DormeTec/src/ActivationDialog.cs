@@ -173,8 +173,7 @@ namespace DormeTec
             string size = info.Size > 0 ? (info.Size / 1048576.0).ToString("0.0") + " MB" : "?";
             Label head = NewLabel(L.T("upd_avail", info.Version), 20, 18, 500, 26);
             head.Font = new Font("Segoe UI", 12f, FontStyle.Bold);
-            string current = L.T("upd_current", Ver.Text);
-            NewLabel(current + "     " + L.T("upd_size", size), 20, 48, 500, 20);
+            NewLabel(L.T("upd_current", Ver.Text) + "     " + L.T("upd_size", size), 20, 48, 500, 20);
             TextBox notes = NewReadOnlyBox(20, 76, 500, 150);
             // First turns every CRLF into LF, then every LF into CRLF, because a multiline TextBox
             // breaks lines only on CRLF. Doing it in this order keeps existing CRLF from turning

@@ -8,7 +8,7 @@ namespace DormeTec
 {
     internal class CaptureService : ServiceBase
     {
-        private System.Net.Sockets.TcpListener listener;
+        private TcpListener listener;
         private static int counter;
         private volatile bool stopping;
 
@@ -25,7 +25,7 @@ namespace DormeTec
 
         protected override void OnStart(string[] args)
         {
-            listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 9177);
+            listener = new TcpListener(System.Net.IPAddress.Loopback, 9177);
             // The socket receive buffer is kept small; Receive reads in 64 KB chunks.
             listener.Server.ReceiveBufferSize = 8192;
             listener.Start();
@@ -76,7 +76,7 @@ namespace DormeTec
         // Jeden wydruk = jedno polaczenie TCP. Odbior zapisuje najpierw do pliku
         // roboczego, nazwe (i rozszerzenie) dobieramy dopiero po zapisaniu pierwszych
         // bajtow, bo od tego zalezy czy to PDF czy RAW dla drukarki.
-        private void Receive(System.Net.Sockets.TcpClient client)
+        private void Receive(TcpClient client)
         {
             string part = null;
             try

@@ -134,7 +134,7 @@ namespace DormeTec
                 File.Copy(pdf, copy, true);
                 string run = "-dNOPAUSE -dBATCH -dSAFER -q -dFirstPage=1 -dLastPage=1 ";
                 Ghostscript.Run(run + "-sDEVICE=txtwrite -sOutputFile=\"" + txt + "\" \"" + copy + "\"");
-                string found = Mrn.FromText(System.IO.File.ReadAllText(txt, Encoding.UTF8));
+                string found = Mrn.FromText(File.ReadAllText(txt, Encoding.UTF8));
                 if (found != null) { how = L.T("how_text"); return found; }
 
                 Ghostscript.Run(run + "-sDEVICE=pgmraw -r400 " +

@@ -193,7 +193,7 @@ namespace DormeTec
                     // the 0x6400 mask set above.
                     Marshal.WriteInt16(dev, 90, 600);
                     Marshal.WriteInt16(dev, 96, 600);
-                    Marshal.WriteInt16(dev, 98, (short)4);
+                    Marshal.WriteInt16(dev, 98, 4);
                 }
                 // The mask is written last so that it matches every member changed above.
                 Marshal.WriteInt32(dev, 72, fields);
