@@ -291,7 +291,7 @@ namespace DormeTec
                 if (ex.NativeErrorCode == 1223)
                 {
                     Updater.Log("brak zgody administratora");
-                    using (ResultDialog text = new ResultDialog(true, L.T("upd_uac_no"), "", true)) text.ShowDialog(owner);
+                    using (ResultDialog dialog = new ResultDialog(true, L.T("upd_uac_no"), "", true)) dialog.ShowDialog(owner);
                 }
                 else
                 {
@@ -308,7 +308,7 @@ namespace DormeTec
 
         public static void Result(Form owner, bool ok, string message, string details)
         {
-            using (ResultDialog text = new ResultDialog(ok, message, details, false)) text.ShowDialog(owner);
+            using (ResultDialog dialog = new ResultDialog(ok, message, details, false)) dialog.ShowDialog(owner);
         }
     }
 }

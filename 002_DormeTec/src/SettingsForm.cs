@@ -168,7 +168,7 @@ namespace DormeTec
                     UpdateFlow.Result(this, false, L.T("upd_check_fail"), error.Message);
                 }
                 else if (info == null)
-                    using (ResultDialog text = new ResultDialog(true, L.T("upd_none", Ver.Text), "", true)) text.ShowDialog(this);
+                    using (ResultDialog dialog = new ResultDialog(true, L.T("upd_none", Ver.Text), "", true)) dialog.ShowDialog(this);
                 else UpdateFlow.Offer(this, info);
             });
         }
